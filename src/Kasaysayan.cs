@@ -92,11 +92,10 @@ class Kasaysayan : Form
             string data = Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                 "KasaysayanData");
-            WebView2 engine = view;
             CoreWebView2Environment environment =
                 await CoreWebView2Environment.CreateAsync(null, data);
             // view.CoreWebView2 can only be used once this await has finished.
-            await engine.EnsureCoreWebView2Async(environment);
+            await view.EnsureCoreWebView2Async(environment);
             CoreWebView2 page = view.CoreWebView2;
 
             // A game, not a browser: no right-click menu, no browser keys such
